@@ -30,6 +30,53 @@ internal static class NativeMethods
     [DllImport("kernel32.dll", SetLastError = true)]
     [return: MarshalAs(UnmanagedType.Bool)]
     internal static extern bool FreeLibrary(IntPtr hModule);
+
+    // The native display-list library (CDL): one function a kind of drawing command.
+    // Point lists hold x,y pairs that start at the current point; rects hold left, top, right, bottom.
+    [DllImport("CDL", CallingConvention = CallingConvention.Cdecl)]
+    internal static extern IntPtr CDL_Create();
+
+    [DllImport("CDL", CallingConvention = CallingConvention.Cdecl)]
+    internal static extern void CDL_Delete(IntPtr handle);
+
+    [DllImport("CDL", CallingConvention = CallingConvention.Cdecl)]
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static extern unsafe bool CDL_PageHeader(IntPtr handle, double width, double height, double* bleedBox, uint backgroundArgb);
+
+    [DllImport("CDL", CallingConvention = CallingConvention.Cdecl)]
+    internal static extern void CDL_SetTransform(IntPtr handle, double m11, double m12, double m21, double m22, double offsetX, double offsetY);
+
+    [DllImport("CDL", CallingConvention = CallingConvention.Cdecl)]
+    internal static extern void CDL_MoveTo(IntPtr handle, double x, double y);
+
+    [DllImport("CDL", CallingConvention = CallingConvention.Cdecl)]
+    internal static extern unsafe void CDL_PolyLine(IntPtr handle, double* pointList, int numPoints);
+
+    [DllImport("CDL", CallingConvention = CallingConvention.Cdecl)]
+    internal static extern unsafe void CDL_PolyBezier(IntPtr handle, double* pointList, int numPoints);
+
+    [DllImport("CDL", CallingConvention = CallingConvention.Cdecl)]
+    internal static extern void CDL_CloseFigure(IntPtr handle);
+
+    [DllImport("CDL", CallingConvention = CallingConvention.Cdecl)]
+    internal static extern void CDL_EndPath(IntPtr handle, [MarshalAs(UnmanagedType.U1)] bool fill, [MarshalAs(UnmanagedType.U1)] bool stroke,
+                                            [MarshalAs(UnmanagedType.U1)] bool clip, int fillRule);
+
+    [DllImport("CDL", CallingConvention = CallingConvention.Cdecl)]
+    internal static extern void CDL_PopClip(IntPtr handle);
+
+    [DllImport("CDL", CallingConvention = CallingConvention.Cdecl)]
+    internal static extern unsafe void CDL_SetPen(IntPtr handle, double thickness, int endCap, int dashCap, int lineJoin, double miterLimit,
+                                                  double* dashes, int numDashes);
+
+    [DllImport("CDL", CallingConvention = CallingConvention.Cdecl)]
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static extern unsafe bool CDL_SetBrush(IntPtr handle, [MarshalAs(UnmanagedType.U1)] bool isPen, int brushType, uint argb,
+                                                    double* viewBox, double* viewPort, int tileMode);
+
+    [DllImport("CDL", CallingConvention = CallingConvention.Cdecl)]
+    internal static extern unsafe void CDL_SetImage(IntPtr handle, [MarshalAs(UnmanagedType.U1)] bool isPen, byte* bgraPixels, int width, int height,
+                                                    double* bounds, int tileMode);
 }
 
 partial class CXPSReader : IDisposable
@@ -96,7 +143,7 @@ partial class CXPSReader : IDisposable
     {
         if (m_CDLHandler != IntPtr.Zero)
         {
-
+            NativeMethods.CDL_Delete(m_CDLHandler);
             m_CDLHandler = IntPtr.Zero;
         }
         if (mCDLModule != IntPtr.Zero)
@@ -332,6 +379,7 @@ partial class CXPSReader : IDisposable
 
         if (m_CDLHandler != IntPtr.Zero)
         {
+            NativeMethods.CDL_Delete(m_CDLHandler);
             m_CDLHandler = IntPtr.Zero;
         }
         if (mCDLModule != IntPtr.Zero)
