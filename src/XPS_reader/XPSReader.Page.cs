@@ -6,7 +6,7 @@ using System.Windows.Media;
 using System.Runtime.InteropServices;
 
 // The page members of CXPSReader: the page header, the walk over a page's elements,
-// transforms and path geometry, each handed to the CDL as drawing commands.
+// transforms, path geometry, text and hyperlinks, each handed to the CDL as drawing commands.
 partial class CXPSReader
 {
     /// <summary>
@@ -47,6 +47,7 @@ partial class CXPSReader
         for (i = 0; i < elements.Count; i++)
         {
             element = elements[i];
+            mElementHyperlink = FixedPage.GetNavigateUri(element);
 
             // a canvas that is rendered to a bitmap applies its own offset
             bNeedsTransform = false;
@@ -73,7 +74,19 @@ partial class CXPSReader
             {
                 ProcessCanvas((Canvas)element, page);
             }
+            else if (element.GetType() == typeof(Glyphs))
+            {
+                PushElementType(ElementType.Glyph);
+                ProcessGlyphs((Glyphs)element, page);
+                PopElementType();
+            }
             PopElementType();
+
+            if ((element.GetType() == typeof(System.Windows.Shapes.Path) || element.GetType() == typeof(Glyphs)) &&
+                (mElementHyperlink != null || mCanvasHyperlink != null))
+            {
+                ProcessHyperlink(element, page);
+            }
 
             if (element.Clip != null)
             {
@@ -253,6 +266,169 @@ partial class CXPSReader
         {
             mCurrentPoint = points[points.Count - 1];
         }
+    }
+
+    /// <summary>
+    /// Send the glyphs as text, or as outlines where the characters do not map one to one
+    /// onto the glyphs or the glyphs are mirrored
+    /// </summary>
+    private void ProcessGlyphs(Glyphs glyphs, FixedPage page)
+    {
+        int i;
+        int startIndex;
+        int stopIndex;
+        bool bFontKnown;
+        System.Windows.Media.GlyphRun run = null;
+        System.Uri fontUri = null;
+        string text = null;
+        string font = null;
+        string fontName = null;
+
+        if (glyphs.Fill == null)
+        {
+            return;
+        }
+        if (MustRenderToBitmap(glyphs))
+        {
+            RenderTextToBitmap(glyphs, false);
+            return;
+        }
+
+        UpdateBrush(glyphs.Fill, glyphs.Opacity, false, page);
+        run = glyphs.ToGlyphRun();
+        text = glyphs.UnicodeString;
+
+        if (string.IsNullOrEmpty(text) || text.Length != run.GlyphIndices.Count ||
+            (run.ClusterMap != null && !IsOneToOneMapping(run.ClusterMap)) || CheckTransformForMirror(glyphs.RenderTransform))
+        {
+            ProcessPathGeometry(GetPathGeometryFromGeometry(run.BuildGeometry()), true, false);
+            return;
+        }
+
+        // the font program goes to the CDL once, the first time the font is met
+        fontUri = run.GlyphTypeface.FontUri;
+        font = fontUri.Segments[fontUri.Segments.Length - 1];
+        bFontKnown = false;
+        for (i = 0; mUniqueFontList != null && i < mUniqueFontList.Count; i++)
+        {
+            if (font.Equals(mUniqueFontList[i].xpsFontName))
+            {
+                bFontKnown = true;
+            }
+        }
+        if (bFontKnown == false)
+        {
+            SendFontProgram(run.GlyphTypeface, font);
+        }
+
+        fontName = font;
+        if (IsUniqueGlyphSet(run, text, ref fontName))
+        {
+            SendText(run, text, font, fontName, 0, text.Length - 1);
+        }
+        else
+        {
+            startIndex = 0;
+            while (startIndex < text.Length)
+            {
+                stopIndex = DetermineLongestSameFontString(text, run, startIndex, ref fontName);
+                if (stopIndex < startIndex)
+                {
+                    stopIndex = startIndex;
+                }
+                SendText(run, text, font, fontName, startIndex, stopIndex);
+                startIndex = stopIndex + 1;
+            }
+        }
+    }
+
+    private unsafe void SendFontProgram(System.Windows.Media.GlyphTypeface glyphTypeface, string fontName)
+    {
+        System.IO.MemoryStream fontStream = new System.IO.MemoryStream();
+        byte[] fontData;
+
+        using (System.IO.Stream stream = glyphTypeface.GetFontStream())
+        {
+            stream.CopyTo(fontStream);
+        }
+        fontData = fontStream.ToArray();
+        fixed (byte* p = fontData)
+        {
+            NativeMethods.CDL_FontProgram(mCDLHandler, fontName, p, fontData.Length);
+        }
+    }
+
+    /// <summary>
+    /// Send the characters startIndex to stopIndex of the run as one text command in the given CDL font
+    /// </summary>
+    private unsafe void SendText(System.Windows.Media.GlyphRun run, string text, string xpsFontName, string cdlFontName, int startIndex, int stopIndex)
+    {
+        int i;
+        int numGlyphs = stopIndex - startIndex + 1;
+        double advance = 0;
+        bool bOffsetsZero;
+        ushort[] characters = new ushort[numGlyphs];
+        ushort[] glyphIndices = new ushort[numGlyphs];
+        double[] advanceWidths = new double[numGlyphs];
+        double[] glyphOffsets = new double[2 * numGlyphs];
+
+        // the origin moves past the glyphs before the run, leftwards for right to left text
+        for (i = 0; i < startIndex; i++)
+        {
+            advance += run.AdvanceWidths[i];
+        }
+        if (run.BidiLevel % 2 == 1)
+        {
+            advance = -advance;
+        }
+
+        for (i = 0; i < numGlyphs; i++)
+        {
+            glyphIndices[i] = run.GlyphIndices[startIndex + i];
+            advanceWidths[i] = run.AdvanceWidths[startIndex + i];
+        }
+
+        fixed (ushort* pCharacters = characters, pGlyphIndices = glyphIndices)
+        fixed (double* pAdvanceWidths = advanceWidths, pGlyphOffsets = glyphOffsets)
+        {
+            ConvertToCharArray(text.Substring(startIndex, numGlyphs), pCharacters);
+            bOffsetsZero = MakeLinearGlyphOffsetArray(run, pGlyphOffsets, startIndex, stopIndex);
+            NativeMethods.CDL_Text(mCDLHandler, xpsFontName, cdlFontName, pCharacters, pGlyphIndices, numGlyphs,
+                                   run.BaselineOrigin.X + advance, run.BaselineOrigin.Y, run.FontRenderingEmSize, pAdvanceWidths,
+                                   bOffsetsZero ? null : pGlyphOffsets, run.BidiLevel, m_pLanguageTag);
+        }
+    }
+
+    /// <summary>
+    /// Send the link of the element, or of its canvas, with the element's bounds on the page
+    /// and the page of the link target
+    /// </summary>
+    private unsafe void ProcessHyperlink(UIElement element, FixedPage page)
+    {
+        Uri uri = mElementHyperlink;
+        string uriString;
+        string linkTarget;
+        int hashIndex;
+        int pageIndex = -1;
+        double* box = stackalloc double[4];
+
+        if (uri == null)
+        {
+            uri = mCanvasHyperlink;
+        }
+        uriString = uri.OriginalString;
+        hashIndex = uriString.IndexOf('#');
+        if (hashIndex >= 0 && mLinkTargetCollectionDict != null)
+        {
+            linkTarget = uriString.Substring(hashIndex + 1);
+            if (mLinkTargetCollectionDict.ContainsKey(linkTarget))
+            {
+                pageIndex = mLinkTargetCollectionDict[linkTarget];
+            }
+        }
+
+        ConvertToLinearRect(element.TransformToAncestor(page).TransformBounds(new Rect(element.RenderSize)), box);
+        NativeMethods.CDL_Hyperlink(mCDLHandler, box, uriString, pageIndex);
     }
 
     private unsafe void ConvertToLinearRect(Rect rect, double* box)

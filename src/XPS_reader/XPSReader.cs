@@ -77,6 +77,19 @@ internal static class NativeMethods
     [DllImport("CDL", CallingConvention = CallingConvention.Cdecl)]
     internal static extern unsafe void CDL_SetImage(IntPtr handle, [MarshalAs(UnmanagedType.U1)] bool isPen, byte* bgraPixels, int width, int height,
                                                     double* bounds, int tileMode);
+
+    [DllImport("CDL", CallingConvention = CallingConvention.Cdecl)]
+    internal static extern unsafe void CDL_FontProgram(IntPtr handle, [MarshalAs(UnmanagedType.LPWStr)] string fontName, byte* fontData, int length);
+
+    [DllImport("CDL", CallingConvention = CallingConvention.Cdecl)]
+    internal static extern unsafe void CDL_Text(IntPtr handle, [MarshalAs(UnmanagedType.LPWStr)] string xpsFontName,
+                                                [MarshalAs(UnmanagedType.LPWStr)] string cdlFontName, ushort* characters, ushort* glyphIndices,
+                                                int numGlyphs, double originX, double originY, double emSize, double* advanceWidths,
+                                                double* glyphOffsets, int bidiLevel, [MarshalAs(UnmanagedType.LPWStr)] string languageTag);
+
+    // bounds are on the page; pageIndex is the page of the link target, or -1
+    [DllImport("CDL", CallingConvention = CallingConvention.Cdecl)]
+    internal static extern unsafe void CDL_Hyperlink(IntPtr handle, double* bounds, [MarshalAs(UnmanagedType.LPWStr)] string uri, int pageIndex);
 }
 
 partial class CXPSReader : IDisposable
