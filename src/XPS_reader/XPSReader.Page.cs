@@ -202,9 +202,9 @@ partial class CXPSReader
         }
         else if (segment.GetType() == typeof(QuadraticBezierSegment) || segment.GetType() == typeof(PolyQuadraticBezierSegment))
         {
-            points = new PointCollection();
             if (segment.GetType() == typeof(QuadraticBezierSegment))
             {
+                points = new PointCollection();
                 points.Add(((QuadraticBezierSegment)segment).Point1);
                 points.Add(((QuadraticBezierSegment)segment).Point2);
             }
