@@ -441,7 +441,6 @@ partial class CXPSReader : IDisposable
         Exception ex = null;
         bReturnStatus = false;
         readerPag = null;
-        m_numPages = 0;
         mFixedDocumentSequenceUsedToReadpage = null;
         m_debugCounter = 0;
         currentPage = null;
@@ -507,6 +506,7 @@ partial class CXPSReader : IDisposable
             if (mXPSDoc != null)
             {
                 mXPSDoc.Close();
+                mXPSDoc = null; // the next page opens the file again
             }
             bReturnStatus = false;
             MakeErrorMessage(ex.Message, result);
@@ -704,12 +704,17 @@ partial class CXPSReader : IDisposable
     {
         bool bNeedsTransform;
         System.Windows.Media.Transform tempTransform = null;
+        Uri outerHyperlink = mCanvasHyperlink;
         if (canvas != null)
         {
 
             mCurrentOpacity = canvas.Opacity;
 
             mCanvasHyperlink = FixedPage.GetNavigateUri(canvas);
+            if (mCanvasHyperlink == null)
+            {
+                mCanvasHyperlink = outerHyperlink; // a nested canvas keeps the link of the canvas around it
+            }
 
             // dont render a hidden canvas
             if (mCurrentOpacity > 0)
@@ -742,8 +747,8 @@ partial class CXPSReader : IDisposable
                 }
             }
 
-            // reset state at the exit of the current canvas
-            mCanvasHyperlink = null;
+            // reset state at the exit of the current canvas; the link goes back to the enclosing canvas's
+            mCanvasHyperlink = outerHyperlink;
             mCurrentOpacity = 1.0;
         }
     }
@@ -1671,7 +1676,14 @@ partial class CXPSReader : IDisposable
 
 
                     fontDict = guse.FamilyNames;
-                    fontDict.TryGetValue(CultureInfo.CurrentCulture, out fontName);
+                    if (!fontDict.TryGetValue(CultureInfo.CurrentCulture, out fontName))
+                    {
+                        foreach (string familyName in fontDict.Values)
+                        {
+                            fontName = familyName;
+                            break;
+                        }
+                    }
                     fontUri = guse.FontUri;
 
                     fontfamily = new System.Windows.Media.FontFamily(fontUri, fontName);
@@ -2167,7 +2179,10 @@ partial class CXPSReader : IDisposable
                         {
                             lTarg = (LinkTarget)eCollLinkTargets.Current;
                             name = lTarg.Name;
-                            this.mLinkTargetCollectionDict.Add(name, counter);
+                            if (!this.mLinkTargetCollectionDict.ContainsKey(name))
+                            {
+                                this.mLinkTargetCollectionDict.Add(name, counter);
+                            }
                         }
                     }
                     ++counter;
