@@ -9,7 +9,6 @@ using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using System.Windows.Xps;
 using System.Windows.Xps.Serialization;
-using System.Windows.Xps.Packaging;
 using System.Runtime.InteropServices; // For DllImport
 using System.Security;
 using System.Globalization;
@@ -1042,7 +1041,7 @@ partial class CXPSReader : IDisposable
     {
         System.Windows.Media.PathGeometry clipGeometry = null;
 
-        clipGeometry = p.CloneCurrentValue(); ;
+        clipGeometry = p.CloneCurrentValue();
         m_clipStack.Push(clipGeometry);
     }
 
