@@ -395,7 +395,7 @@ partial class CXPSReader
             bOffsetsZero = MakeLinearGlyphOffsetArray(run, pGlyphOffsets, startIndex, stopIndex);
             NativeMethods.CDL_Text(mCDLHandler, xpsFontName, cdlFontName, pCharacters, pGlyphIndices, numGlyphs,
                                    run.BaselineOrigin.X + advance, run.BaselineOrigin.Y, run.FontRenderingEmSize, pAdvanceWidths,
-                                   bOffsetsZero ? null : pGlyphOffsets, run.BidiLevel, m_pLanguageTag);
+                                   bOffsetsZero ? null : pGlyphOffsets, run.BidiLevel, m_languageTag);
         }
     }
 

@@ -116,9 +116,9 @@ partial class CXPSReader : IDisposable
 
     private const double RenderBoundsErrorTolerance = 0.01;
 
-    private string m_hFileName;
-    private System.Windows.Xps.Packaging.XpsDocument m_mXPSDoc;
-    private System.Windows.Documents.FixedDocumentSequence m_mFixedDocumentSequence;
+    private string m_fileName;
+    private System.Windows.Xps.Packaging.XpsDocument m_XPSDoc;
+    private System.Windows.Documents.FixedDocumentSequence m_fixedDocumentSequence;
     private IntPtr m_CDLHandler;
     private IntPtr mCDLModule;
     private Point m_currentPoint;
@@ -138,7 +138,7 @@ partial class CXPSReader : IDisposable
     List<CUniqueGlyphFont> mUniqueFontList = null;
     bool m_bOptomizeProcessingFormemory = false;
     private string m_sError = ""; //save any error message
-    private string m_pLanguageTag;
+    private string m_languageTag;
     double m_fontheight = 1;
     #endregion
 
@@ -418,8 +418,8 @@ partial class CXPSReader : IDisposable
     #region Properties
     public string mFileName
     {
-        get { return m_hFileName; }
-        set { m_hFileName = value; }
+        get { return m_fileName; }
+        set { m_fileName = value; }
     }
     public string msError
     {
@@ -432,7 +432,7 @@ partial class CXPSReader : IDisposable
     [return: MarshalAs(UnmanagedType.U1)]
     private unsafe bool OpenDocReadPage(int number, ushort* result)
     {
-        FixedDocumentSequence mFixedDocumentSequenceUsedToReadpage = null;
+        FixedDocumentSequence xpsFixedDocSequence = null;
         FixedPage currentPage = null;
         DocumentPage page = null;
         bool bReturnStatus;
@@ -440,7 +440,7 @@ partial class CXPSReader : IDisposable
         Exception ex = null;
         bReturnStatus = false;
         readerPag = null;
-        mFixedDocumentSequenceUsedToReadpage = null;
+        xpsFixedDocSequence = null;
         m_debugCounter = 0;
         currentPage = null;
         page = null;
@@ -453,10 +453,10 @@ partial class CXPSReader : IDisposable
             }
             if (mXPSDoc != null)
             {
-                mFixedDocumentSequenceUsedToReadpage = mXPSDoc.GetFixedDocumentSequence();
-                if (mFixedDocumentSequenceUsedToReadpage != null)
+                xpsFixedDocSequence = mXPSDoc.GetFixedDocumentSequence();
+                if (xpsFixedDocSequence != null)
                 {
-                    readerPag = mFixedDocumentSequenceUsedToReadpage.DocumentPaginator;
+                    readerPag = xpsFixedDocSequence.DocumentPaginator;
 
                     if (readerPag != null)
                     {
@@ -524,14 +524,14 @@ partial class CXPSReader : IDisposable
 #region Properties
     private System.Windows.Xps.Packaging.XpsDocument mXPSDoc
     {
-        get { return m_mXPSDoc; }
-        set { m_mXPSDoc = value; }
+        get { return m_XPSDoc; }
+        set { m_XPSDoc = value; }
     }
 
     private System.Windows.Documents.FixedDocumentSequence mFixedDocumentSequence
     {
-        get { return m_mFixedDocumentSequence; }
-        set { m_mFixedDocumentSequence = value; }
+        get { return m_fixedDocumentSequence; }
+        set { m_fixedDocumentSequence = value; }
     }
 
     private Point mCurrentPoint
@@ -613,7 +613,7 @@ partial class CXPSReader : IDisposable
 
         mCurrentOpacity = 1.0;
         m_transform.Clear();
-        m_pLanguageTag = CultureInfo.CurrentCulture.IetfLanguageTag;
+        m_languageTag = CultureInfo.CurrentCulture.IetfLanguageTag;
     }
 
     private void CleanUp()
