@@ -774,18 +774,18 @@ partial class CXPSReader : IDisposable
 
     private unsafe void QuadraticToCubic(Point b0, Point b1, Point b2, double* pointList)
     {
-        // I is half of II with interpolation constant = 2/3
-        double II = (double)2 / 3;
-        double I = II / 2;
+        // the cubic's control points lie two thirds of the way from each end point to b1
+        double twoThirds = 2.0 / 3;
+        double oneThird = twoThirds / 2;
 
         //first control point
-        *pointList = I * b0.X + II * b1.X;
-        *(pointList + 1) = I * b0.Y + II * b1.Y;
+        *pointList = oneThird * b0.X + twoThirds * b1.X;
+        *(pointList + 1) = oneThird * b0.Y + twoThirds * b1.Y;
 
 
         //second control point
-        *(pointList + 2) = II * b1.X + I * b2.X;
-        *(pointList + 3) = II * b1.Y + I * b2.Y;
+        *(pointList + 2) = twoThirds * b1.X + oneThird * b2.X;
+        *(pointList + 3) = twoThirds * b1.Y + oneThird * b2.Y;
 
         //new start point
         *(pointList + 4) = b2.X;
@@ -1146,30 +1146,30 @@ partial class CXPSReader : IDisposable
     {
         int col = 0;
         int row = 0;
-        uint n = 0;
+        uint mask = 0;
         int i;
         int j;
         int l;
-        byte t;
+        byte packedPixels;
         byte q;
         int pixelsPerByte = 8 / bitsPerPixel;
 
         int subsequentshiftCount = 8 - bitsPerPixel;
 
-        n = (uint)0;
+        mask = (uint)0;
         switch (bitsPerPixel)
         {
             case 1:
-                n = (uint)0x80;
+                mask = (uint)0x80;
                 break;
             case 2:
-                n = (uint)0xC0;
+                mask = (uint)0xC0;
                 break;
             case 4:
-                n = (uint)0xF0;
+                mask = (uint)0xF0;
                 break;
             case 8:
-                n = (uint)0xFF;
+                mask = (uint)0xFF;
                 break;
 
         }
@@ -1185,19 +1185,19 @@ partial class CXPSReader : IDisposable
             col = 0;
             for (l = 0; l < numBytesInRow; ++l)
             {
-                t = source[row * numBytesInRow + l];
+                packedPixels = source[row * numBytesInRow + l];
                 for (q = 0; q < pixelsPerByte; ++q)
                 {
                     if (col >= bitmapWidth)
                         break;
-                    j = t & (int)n;
+                    j = packedPixels & (int)mask;
                     j = ((int)j) >> subsequentshiftCount;
                     *(destination + i) = colors[j].B;
                     *(destination + i+1) = colors[j].G;
                     *(destination + i+2) = colors[j].R;
                     *(destination + i+3) = colors[j].A;
                     i = i + 4;
-                    t <<= bitsPerPixel;
+                    packedPixels <<= bitsPerPixel;
                     ++col;
                 }
             }
@@ -1229,7 +1229,7 @@ partial class CXPSReader : IDisposable
         System.Windows.Media.PathGeometry pathGeometry;
         System.Windows.Media.Pen pen;
         System.Windows.Media.Imaging.RenderTargetBitmap renderTargetBitmap;
-        System.Windows.Media.DrawingVisual temp = null;
+        System.Windows.Media.DrawingVisual dv = null;
 
         drawingContext = null;
         pen = null;
@@ -1246,10 +1246,10 @@ partial class CXPSReader : IDisposable
         renderTargetBitmap = null;
         geometryDrawing = null;
 
-        temp = new System.Windows.Media.DrawingVisual();
+        dv = new System.Windows.Media.DrawingVisual();
         try
         {
-            drawingContext = temp.RenderOpen();
+            drawingContext = dv.RenderOpen();
 
             pen = MakePenFromPath(path);
             g = path.Data;
@@ -1284,7 +1284,7 @@ partial class CXPSReader : IDisposable
             drawingContext.DrawDrawing(geometryDrawing);
             drawingContext.Close();
 
-            renderTargetBitmap.Render(temp);
+            renderTargetBitmap.Render(dv);
             ProcessTargetBitmap(renderTargetBitmap, bounds, false);
 
         }
@@ -1585,13 +1585,13 @@ partial class CXPSReader : IDisposable
     {
         System.Windows.Documents.Glyphs glyphs;
         System.Windows.UIElement elem;
-        System.Windows.Media.GlyphTypeface guse;
+        System.Windows.Media.GlyphTypeface glyphTypeface;
         System.Windows.Shapes.Path p;
 
         System.Type elemType;
 
         System.Windows.FontWeight fwUse;
-        System.Windows.FontStyle FontStyleUse;
+        System.Windows.FontStyle fontStyleUse;
         System.Collections.IEnumerator childEnum = null;
 
         elem = null;
@@ -1606,17 +1606,17 @@ partial class CXPSReader : IDisposable
         System.Windows.Media.GlyphRun run;
         string str;
         System.Windows.Media.GeometryDrawing gd;
-        System.Windows.Media.Pen p2;
+        System.Windows.Media.Pen pen;
         System.Windows.Media.PathGeometry pg;
         System.Windows.Media.Geometry g = null;
 
         pg = null;
-        p2 = null;
+        pen = null;
         gd = null;
         glyphs = null;
         str = null;
         run = null;
-        guse = null;
+        glyphTypeface = null;
         fontDict = null;
         System.Windows.Point newOrigin;
         System.Windows.FontStretch fontStretch;
@@ -1649,8 +1649,8 @@ partial class CXPSReader : IDisposable
                     p = (System.Windows.Shapes.Path)elem;
                     g = p.Data;
                     pg = GetPathGeometryFromGeometry(g);
-                    p2 = MakePenFromPath(p);
-                    gd = new System.Windows.Media.GeometryDrawing(p.Fill, p2, pg);
+                    pen = MakePenFromPath(p);
+                    gd = new System.Windows.Media.GeometryDrawing(p.Fill, pen, pg);
                     dc.DrawDrawing(gd);
 
                 }
@@ -1671,10 +1671,10 @@ partial class CXPSReader : IDisposable
                     }
 
                     run = glyphs.ToGlyphRun();
-                    guse = run.GlyphTypeface;
+                    glyphTypeface = run.GlyphTypeface;
 
 
-                    fontDict = guse.FamilyNames;
+                    fontDict = glyphTypeface.FamilyNames;
                     if (!fontDict.TryGetValue(CultureInfo.CurrentCulture, out fontName))
                     {
                         foreach (string familyName in fontDict.Values)
@@ -1683,30 +1683,30 @@ partial class CXPSReader : IDisposable
                             break;
                         }
                     }
-                    fontUri = guse.FontUri;
+                    fontUri = glyphTypeface.FontUri;
 
                     fontfamily = new System.Windows.Media.FontFamily(fontUri, fontName);
 
-                    FontStyleUse = System.Windows.FontStyles.Normal;
+                    fontStyleUse = System.Windows.FontStyles.Normal;
                     fwUse = System.Windows.FontWeights.Normal;
 
-                    if (guse.StyleSimulations == System.Windows.Media.StyleSimulations.BoldItalicSimulation)
+                    if (glyphTypeface.StyleSimulations == System.Windows.Media.StyleSimulations.BoldItalicSimulation)
                     {
-                        FontStyleUse = System.Windows.FontStyles.Italic;
+                        fontStyleUse = System.Windows.FontStyles.Italic;
                         fwUse = System.Windows.FontWeights.Bold;
                     }
-                    else if (guse.StyleSimulations == System.Windows.Media.StyleSimulations.ItalicSimulation)
+                    else if (glyphTypeface.StyleSimulations == System.Windows.Media.StyleSimulations.ItalicSimulation)
                     {
-                        FontStyleUse = System.Windows.FontStyles.Italic;
+                        fontStyleUse = System.Windows.FontStyles.Italic;
                     }
-                    else if (guse.StyleSimulations == System.Windows.Media.StyleSimulations.BoldSimulation)
+                    else if (glyphTypeface.StyleSimulations == System.Windows.Media.StyleSimulations.BoldSimulation)
                     {
                         fwUse = System.Windows.FontWeights.Bold;
                     }
 
                     fontStretch = FontStretches.Normal;
 
-                    typeface = new System.Windows.Media.Typeface(fontfamily, FontStyleUse, fwUse, fontStretch);
+                    typeface = new System.Windows.Media.Typeface(fontfamily, fontStyleUse, fwUse, fontStretch);
 
                     ftext = new System.Windows.Media.FormattedText(str, CultureInfo.CurrentCulture, fd, typeface, glyphs.FontRenderingEmSize, glyphs.Fill);
 
@@ -1727,9 +1727,9 @@ partial class CXPSReader : IDisposable
         double bitmapScaler = 1;
         int retValue;
 
-        double bigTest = (double)861696;
+        double largeArea = (double)861696;
 
-        int test = (int)(bounds.Width * bounds.Height);
+        int area = (int)(bounds.Width * bounds.Height);
 
         if (bounds.Width < 1)
         {
@@ -1739,15 +1739,15 @@ partial class CXPSReader : IDisposable
         {
             bitmapScaler = 2 / bounds.Height;
         }
-        else if (test < 10)
+        else if (area < 10)
         {
             bitmapScaler = 6;
         }
-        else if (test < 10000)
+        else if (area < 10000)
         {
             bitmapScaler = 3;
         }
-        else if (test < bigTest)
+        else if (area < largeArea)
         {
             bitmapScaler = 2;
         }
@@ -1777,7 +1777,7 @@ partial class CXPSReader : IDisposable
         System.Uri fontUri = null;
         font = null;
         System.Collections.Generic.IList<ushort> glyphUshort = null;
-        int mIdx;
+        int mapIndex;
         System.Collections.IEnumerator eColl = null;
         bool bReturnStatus = true;
         CUniqueGlyphFont aUniqueFont;
@@ -1854,7 +1854,7 @@ partial class CXPSReader : IDisposable
             newFontMap = itFontMap;
             bDecideUniqueFromInside = false;
             localOldIndex = 0;
-            mIdx = 0;
+            mapIndex = 0;
             fontNameToUse = "";
             for ( k = 0; k < text.Length; k++ ) // for each entry in the glyph array 
             {
@@ -1864,18 +1864,18 @@ partial class CXPSReader : IDisposable
                     newFontMap = (CUniqueGlyphFont)eColl.Current;
                     if ( font.Equals(newFontMap.xpsFontName) ) // we are looking at our aggregation of unique Xps fontNames 
                     {
-                        mIdx = mUniqueFontList.IndexOf(newFontMap);
+                        mapIndex = mUniqueFontList.IndexOf(newFontMap);
                         if ( newFontMap.map.ContainsKey(text[k]) ) // this fonts map contains the charactor 
                         {
                             if (newFontMap.map.TryGetValue(text[k], out localOldIndex) && localOldIndex == glyphUshort[k])
                             {
-                                *((glyphIndex) + k) = mIdx; // we found it in an existing map so it is not unique! 
+                                *((glyphIndex) + k) = mapIndex; // we found it in an existing map so it is not unique! 
                             }
                         }
                         else
                         {
                             newFontMap.map.Add(text[k], glyphUshort[k]);
-                            *((glyphIndex) + k) = mIdx; // fortunately we have a unique map
+                            *((glyphIndex) + k) = mapIndex; // fortunately we have a unique map
                         }
                     }
                 }
