@@ -132,7 +132,7 @@ partial class CXPSReader
 
         bitmapScaler = ComputeBitmapScaler(bounds);
         renderTargetBitmap = new System.Windows.Media.Imaging.RenderTargetBitmap((int)(bounds.Width * bitmapScaler), (int)(bounds.Height * bitmapScaler),
-                                         (double)(bitmapScaler * 96), (double)(bitmapScaler * 96), PixelFormats.Pbgra32);
+                                         bitmapScaler * 96, bitmapScaler * 96, PixelFormats.Pbgra32);
         renderTargetBitmap.Render(dv);
         ProcessTargetBitmap(renderTargetBitmap, bounds, false);
     }

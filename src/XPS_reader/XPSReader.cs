@@ -128,7 +128,7 @@ partial class CXPSReader : IDisposable
     private Dictionary<string, int> m_linkTargetCollectionDict; // To support quick look up in future
     private readonly Stack<ElementType> m_elementType = new Stack<ElementType>();
     private bool m_isTiledImageFill; 
-    private ValueType m_pageSize; // used to store page dimensions
+    private Size m_pageSize; // used to store page dimensions
     private readonly Stack<System.Windows.Media.PathGeometry> m_clipStack = new Stack<System.Windows.Media.PathGeometry>(); // used to store clipping data
     private int m_numPages;
     private double m_currentOpacity;
@@ -571,7 +571,7 @@ partial class CXPSReader : IDisposable
         set { m_isTiledImageFill = value; }
     }
 
-    private ValueType mPageSize
+    private Size mPageSize
     {
         get { return m_pageSize; }
         set { m_pageSize = value; }
@@ -863,7 +863,7 @@ partial class CXPSReader : IDisposable
                 else if (path.Fill != null && path.Fill.GetType() == typeof(System.Windows.Media.SolidColorBrush))
                 {
                     solidBrush = (SolidColorBrush)path.Fill;
-                    if (solidBrush.Color.A <= (byte)10)
+                    if (solidBrush.Color.A <= 10)
                     {
                         returnValue = true;
                     }
@@ -982,7 +982,7 @@ partial class CXPSReader : IDisposable
     {
         System.Windows.Media.Transform currentTransform = null;
         System.Windows.Media.Matrix currentMatrix;
-        ValueType concatenatedMatrix = null;
+        System.Windows.Media.Matrix concatenatedMatrix;
 
         if (t != null)
         {
@@ -993,9 +993,9 @@ partial class CXPSReader : IDisposable
             }
             else
             {
-            currentMatrix = currentTransform.Value;
-          concatenatedMatrix = System.Windows.Media.Matrix.Multiply(t.Value, currentMatrix);
-                m_transform.Push((System.Windows.Media.Transform)(new MatrixTransform((System.Windows.Media.Matrix)concatenatedMatrix)));
+                currentMatrix = currentTransform.Value;
+                concatenatedMatrix = System.Windows.Media.Matrix.Multiply(t.Value, currentMatrix);
+                m_transform.Push(new MatrixTransform(concatenatedMatrix));
             }
         }
     }
@@ -1102,26 +1102,26 @@ partial class CXPSReader : IDisposable
     {
         System.Windows.Media.TileBrush tileBrush = null;
 
-        *(int*)(brushType) = (int)BrushType.SolidColor;
+        *brushType = BrushType.SolidColor;
 
         if (brush.GetType() == typeof(System.Windows.Media.ImageBrush))
         {
-            *(int*)(brushType) = (int)BrushType.Image;
+            *brushType = BrushType.Image;
         }
         else if (brush.GetType() == typeof(System.Windows.Media.VisualBrush))
         {
-            *(int*)(brushType) = (int)BrushType.Visual;
+            *brushType = BrushType.Visual;
         }
         else if (brush.GetType() == typeof(System.Windows.Media.LinearGradientBrush))
         {
-            *(int*)(brushType) = (int)BrushType.LinearGradient;
+            *brushType = BrushType.LinearGradient;
         }
         else if (brush.GetType() == typeof(System.Windows.Media.RadialGradientBrush))
         {
-            *(int*)(brushType) = (int)BrushType.RadialGradient;
+            *brushType = BrushType.RadialGradient;
         }
 
-            *(int*)tileMode = -1;
+        *tileMode = -1;
         if (brush.GetType() == typeof(System.Windows.Media.VisualBrush) || brush.GetType() == typeof(System.Windows.Media.ImageBrush))
         {
             tileBrush = (System.Windows.Media.TileBrush)brush;
@@ -1156,20 +1156,20 @@ partial class CXPSReader : IDisposable
 
         int subsequentshiftCount = 8 - bitsPerPixel;
 
-        mask = (uint)0;
+        mask = 0;
         switch (bitsPerPixel)
         {
             case 1:
-                mask = (uint)0x80;
+                mask = 0x80;
                 break;
             case 2:
-                mask = (uint)0xC0;
+                mask = 0xC0;
                 break;
             case 4:
-                mask = (uint)0xF0;
+                mask = 0xF0;
                 break;
             case 8:
-                mask = (uint)0xFF;
+                mask = 0xFF;
                 break;
 
         }
@@ -1191,7 +1191,7 @@ partial class CXPSReader : IDisposable
                     if (col >= bitmapWidth)
                         break;
                     j = packedPixels & (int)mask;
-                    j = ((int)j) >> subsequentshiftCount;
+                    j = j >> subsequentshiftCount;
                     *(destination + i) = colors[j].B;
                     *(destination + i+1) = colors[j].G;
                     *(destination + i+2) = colors[j].R;
@@ -1277,9 +1277,9 @@ partial class CXPSReader : IDisposable
             bitmapScaler = ComputeBitmapScaler(bounds);
 
             System.Windows.Media.PixelFormat pixelFormat = System.Windows.Media.PixelFormats.Pbgra32;
-            renderTargetBitmap = new System.Windows.Media.Imaging.RenderTargetBitmap((int)(bounds.Width * (double)bitmapScaler), (int)(bounds.Height * (double)bitmapScaler), (double)(bitmapScaler * 96), (double)(bitmapScaler * 96), pixelFormat);
+            renderTargetBitmap = new System.Windows.Media.Imaging.RenderTargetBitmap((int)(bounds.Width * bitmapScaler), (int)(bounds.Height * bitmapScaler), bitmapScaler * 96, bitmapScaler * 96, pixelFormat);
 
-            geometryDrawing = new System.Windows.Media.GeometryDrawing(path.Fill, pen, (System.Windows.Media.Geometry)pathGeometry);
+            geometryDrawing = new System.Windows.Media.GeometryDrawing(path.Fill, pen, pathGeometry);
 
             drawingContext.DrawDrawing(geometryDrawing);
             drawingContext.Close();
@@ -1355,7 +1355,7 @@ partial class CXPSReader : IDisposable
 
             bitmapScaler = ComputeBitmapScaler(bounds);
             System.Windows.Media.PixelFormat pixelFormat = System.Windows.Media.PixelFormats.Pbgra32;
-            renderTargetBitmap = new System.Windows.Media.Imaging.RenderTargetBitmap((int)(bounds.Width * bitmapScaler), (int)(bounds.Height * bitmapScaler), (double)(bitmapScaler * 96), (double)(bitmapScaler * 96), pixelFormat);
+            renderTargetBitmap = new System.Windows.Media.Imaging.RenderTargetBitmap((int)(bounds.Width * bitmapScaler), (int)(bounds.Height * bitmapScaler), bitmapScaler * 96, bitmapScaler * 96, pixelFormat);
 
 
             renderTargetBitmap.Render(dv);
@@ -1460,7 +1460,7 @@ partial class CXPSReader : IDisposable
 
                 bitmapScaler = ComputeBitmapScaler(brush.Viewport);
                 System.Windows.Media.PixelFormat pixelFormat = System.Windows.Media.PixelFormats.Pbgra32;
-                renderTargetBitmap = new System.Windows.Media.Imaging.RenderTargetBitmap((int)(brush.Viewport.Width * (double)bitmapScaler), (int)(brush.Viewport.Height * (double)bitmapScaler), (double)(bitmapScaler * 96), (double)(bitmapScaler * 96), pixelFormat);
+                renderTargetBitmap = new System.Windows.Media.Imaging.RenderTargetBitmap((int)(brush.Viewport.Width * bitmapScaler), (int)(brush.Viewport.Height * bitmapScaler), bitmapScaler * 96, bitmapScaler * 96, pixelFormat);
 
                 renderTargetBitmap.Render(tempDV);
 
@@ -1557,7 +1557,7 @@ partial class CXPSReader : IDisposable
                 bounds = new System.Windows.Rect(startPoint, size);
                 System.Windows.Media.RectangleGeometry rg = null;
                 rg = new System.Windows.Media.RectangleGeometry(bounds);
-                totalGeometry = (System.Windows.Media.PathGeometry)System.Windows.Media.Geometry.Combine(totalGeometry, rg, System.Windows.Media.GeometryCombineMode.Union, System.Windows.Media.Transform.Identity);
+                totalGeometry = System.Windows.Media.Geometry.Combine(totalGeometry, rg, System.Windows.Media.GeometryCombineMode.Union, System.Windows.Media.Transform.Identity);
 
             }
         }
@@ -1727,7 +1727,7 @@ partial class CXPSReader : IDisposable
         double bitmapScaler = 1;
         int retValue;
 
-        double largeArea = (double)861696;
+        double largeArea = 861696;
 
         int area = (int)(bounds.Width * bounds.Height);
 
