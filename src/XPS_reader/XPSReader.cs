@@ -188,7 +188,6 @@ partial class CXPSReader : IDisposable
         FixedDocumentSequence xpsFixedDocSequence;
         DocumentPaginator paginator = null;
         bool bReturnStatus;
-        Exception ex = null;
         xpsFixedDocSequence = null;
         bReturnStatus = false;
         paginator = null;
@@ -262,13 +261,12 @@ partial class CXPSReader : IDisposable
         }
         catch (System.Exception e)
         {
-            ex = e;
             if (mXPSDoc != null)
             {
                 mXPSDoc.Close(); // if we fail we should close the file
             }
             bReturnStatus = false;
-            MakeErrorMessage(ex.Message, result);
+            MakeErrorMessage(e.Message, result);
         }
         finally
         {
@@ -285,11 +283,9 @@ partial class CXPSReader : IDisposable
     // Output: Integer signifying number of pages in XPS file
     public unsafe int GetNumPages(ushort * result)
     {
-        string message = null;
         if (m_numPages < 1)
         {
-            message = "No valid pages or content on page is invalid";
-            MakeErrorMessage(message, result);
+            MakeErrorMessage("No valid pages or content on page is invalid", result);
         }
         return m_numPages;
     }
@@ -306,7 +302,6 @@ partial class CXPSReader : IDisposable
         DocumentPage page = null;
         bool bReturnStatus;
         DocumentPaginator readerPag = null;
-        Exception ex = null;
         m_fontheight = 1;
 
         if ( mFixedDocumentSequence == null)
@@ -350,9 +345,8 @@ partial class CXPSReader : IDisposable
             }
             catch (System.Exception e)
             {
-                ex = e;
                 bReturnStatus = false;
-                MakeErrorMessage(ex.Message, result);
+                MakeErrorMessage(e.Message, result);
             }
             finally
             {
@@ -437,7 +431,6 @@ partial class CXPSReader : IDisposable
         DocumentPage page = null;
         bool bReturnStatus;
         DocumentPaginator readerPag = null;
-        Exception ex = null;
         bReturnStatus = false;
         readerPag = null;
         xpsFixedDocSequence = null;
@@ -501,14 +494,13 @@ partial class CXPSReader : IDisposable
         }
         catch (System.Exception e)
         {
-            ex = e;
             if (mXPSDoc != null)
             {
                 mXPSDoc.Close();
                 mXPSDoc = null; // the next page opens the file again
             }
             bReturnStatus = false;
-            MakeErrorMessage(ex.Message, result);
+            MakeErrorMessage(e.Message, result);
         }
         finally
         {
@@ -948,12 +940,9 @@ partial class CXPSReader : IDisposable
         newBitmap = new System.Windows.Media.Imaging.FormatConvertedBitmap();
         newBitmap.BeginInit();
         newBitmap.Source = srcBitmap;
-        System.Windows.Media.Imaging.BitmapSource convertedBitmap;
-        System.Windows.Media.PixelFormat pixelFormat = System.Windows.Media.PixelFormats.Bgra32;
-        newBitmap.DestinationFormat = pixelFormat;
+        newBitmap.DestinationFormat = System.Windows.Media.PixelFormats.Bgra32;
         newBitmap.EndInit();
-        convertedBitmap = newBitmap;
-        return convertedBitmap;
+        return newBitmap;
     }
 
 
@@ -964,14 +953,12 @@ partial class CXPSReader : IDisposable
 
     private ElementType PopElementType()
     {
-        ElementType et = m_elementType.Pop();
-        return et;
+        return m_elementType.Pop();
     }
 
     private ElementType GetCurrentElementType()
     {
-        ElementType et = m_elementType.Peek();
-        return et;
+        return m_elementType.Peek();
     }
 
     /// <summary>
@@ -1002,8 +989,7 @@ partial class CXPSReader : IDisposable
 
     private System.Windows.Media.Transform PopTransform()
     {
-        System.Windows.Media.Transform transform = m_transform.Pop();
-        return transform;
+        return m_transform.Pop();
     }
 
     //peek at transform instead of pop in case we need the current transform
@@ -1025,10 +1011,7 @@ partial class CXPSReader : IDisposable
     [return: MarshalAs(UnmanagedType.U1)]
     private unsafe bool ValidateFixedPage(FixedPage fp, DocumentPage page, ushort* result)
     {
-        bool bFixedPageValid;
-
-        bFixedPageValid = true;
-        return bFixedPageValid;
+        return true;
     }
 
     /// <summary>
@@ -1039,10 +1022,7 @@ partial class CXPSReader : IDisposable
     /// <returns></returns>
     private void PushClip(System.Windows.Media.PathGeometry p)
     {
-        System.Windows.Media.PathGeometry clipGeometry = null;
-
-        clipGeometry = p.CloneCurrentValue();
-        m_clipStack.Push(clipGeometry);
+        m_clipStack.Push(p.CloneCurrentValue());
     }
 
     /// <summary>
@@ -1093,8 +1073,7 @@ partial class CXPSReader : IDisposable
     /// <returns></returns>
     private int GetClipStackSize()
     {
-        int xr = m_clipStack.Count;
-        return xr;
+        return m_clipStack.Count;
     }
 
     private unsafe void GetBrushAttributes(System.Windows.Media.Brush brush, BrushType* brushType, double* viewBox,
@@ -1337,9 +1316,8 @@ partial class CXPSReader : IDisposable
 
             if (isPen)
             {
-                System.Windows.Media.Color c = mBackgroundColor;
                 drawingContext.DrawRectangle(
-                                            new System.Windows.Media.SolidColorBrush(c),
+                                            new System.Windows.Media.SolidColorBrush(mBackgroundColor),
                                             null,
                                             bounds);
             }
@@ -1574,10 +1552,7 @@ partial class CXPSReader : IDisposable
         pen.MiterLimit = path.StrokeMiterLimit;
         pen.StartLineCap = path.StrokeStartLineCap;
 
-        System.Windows.Media.DashStyle dashStyle = null;
-        dashStyle = new System.Windows.Media.DashStyle(path.StrokeDashArray, path.StrokeDashOffset);
-
-        pen.DashStyle = dashStyle;
+        pen.DashStyle = new System.Windows.Media.DashStyle(path.StrokeDashArray, path.StrokeDashOffset);
         return pen;
     }
 
@@ -1725,7 +1700,6 @@ partial class CXPSReader : IDisposable
     private int ComputeBitmapScaler(System.Windows.Rect bounds)
     {
         double bitmapScaler = 1;
-        int retValue;
 
         double largeArea = 861696;
 
@@ -1751,8 +1725,7 @@ partial class CXPSReader : IDisposable
         {
             bitmapScaler = 2;
         }
-        retValue = (int)bitmapScaler;
-        return retValue;
+        return (int)bitmapScaler;
     }
 
 
@@ -2200,10 +2173,7 @@ partial class CXPSReader : IDisposable
     [return: MarshalAs(UnmanagedType.U1)]
     bool  IsOptomizeProcessingForMemory()
     {
-
-        bool bOptomizeProcessingForMemory = m_bOptomizeProcessingFormemory;
-        return bOptomizeProcessingForMemory;
-
+        return m_bOptomizeProcessingFormemory;
     }
     /// <summary>
     /// Make a bitmapsource from a given imagebrush's imagesource
@@ -2217,7 +2187,6 @@ partial class CXPSReader : IDisposable
         System.Windows.Media.ImageSource imageSrc = null;
         bImageSrc = null;
         returnValue = null;
-        Exception ex = null;
         string uriString = null;
         Uri uri = null;
         imageSrc = null;
@@ -2237,8 +2206,7 @@ partial class CXPSReader : IDisposable
         }
         catch (System.Exception e)
         {
-            ex = e;
-            m_sError += ex.Message;
+            m_sError += e.Message;
         }
 
 
