@@ -190,10 +190,8 @@ partial class CXPSReader : IDisposable
         bool bReturnStatus;
         xpsFixedDocSequence = null;
         bReturnStatus = false;
-        paginator = null;
         m_numPages = 0;
         mXPSDoc = null; //Initialize so that we dispose the old one
-        xpsFixedDocSequence = null;
         mFixedDocumentSequence = null; //Initialize so that we dispose the old one
         m_fontheight = 1f;
         bool optomizeProcessingForMemory = IsOptomizeProcessingForMemory();
@@ -312,10 +310,7 @@ partial class CXPSReader : IDisposable
         {
             bReturnStatus = false;
             m_debugCounter = 0;
-            currentPage = null;
-            page = null;
             m_sError = "";
-            readerPag = null;
             try
             {
                 InitializePageProperties();
@@ -432,11 +427,7 @@ partial class CXPSReader : IDisposable
         bool bReturnStatus;
         DocumentPaginator readerPag = null;
         bReturnStatus = false;
-        readerPag = null;
-        xpsFixedDocSequence = null;
         m_debugCounter = 0;
-        currentPage = null;
-        page = null;
         
         try
         {
@@ -810,7 +801,6 @@ partial class CXPSReader : IDisposable
         solidBrush = null;
         canvas = null;
         glyphs = null;
-        returnValue = false;
         if (element.GetType() == typeof(System.Windows.Shapes.Path))
         {
             path = (System.Windows.Shapes.Path)element;
@@ -901,8 +891,6 @@ partial class CXPSReader : IDisposable
     {
         System.Windows.Media.PathGeometry returnGeometry = null;
         System.Type geomType = null;
-
-        returnGeometry = null;
 
         geomType = geometry.GetType();
 
@@ -1135,7 +1123,6 @@ partial class CXPSReader : IDisposable
 
         int subsequentshiftCount = 8 - bitsPerPixel;
 
-        mask = 0;
         switch (bitsPerPixel)
         {
             case 1:
@@ -1157,8 +1144,6 @@ partial class CXPSReader : IDisposable
 
         j = 0;
         i = 0;
-        row = 0;
-        col = 0;
         while (row < bitmapHeight)
         {
             col = 0;
@@ -1295,7 +1280,6 @@ partial class CXPSReader : IDisposable
         translateTransform = null;
         geometryDrawing = null;
         renderTargetBitmap = null;
-        retBrush = null;
         dv = new System.Windows.Media.DrawingVisual();
         try
         {
@@ -1384,7 +1368,6 @@ partial class CXPSReader : IDisposable
                 drawingContext = tempDV.RenderOpen();
 
                 // Create a background brush
-                bkBrush = null;
                 if (!isPen)
                 {
                     bkBrush = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.Transparent);
@@ -1759,7 +1742,6 @@ partial class CXPSReader : IDisposable
         string clearFontNameToUse = null;
         string changeFontNameToUse;
 
-        eColl = null;
         checkFontMap = null;
         itFontMap = null;
         aUniqueFont = null;
@@ -2036,7 +2018,6 @@ partial class CXPSReader : IDisposable
         System.Uri fontUri = null;
         string font = null;
 
-        eColl = null;
         aFontGlyph = null;
         stopIndex = -1;
 
@@ -2044,7 +2025,6 @@ partial class CXPSReader : IDisposable
         font = fontUri.Segments[fontUri.Segments.Length - 1];
         eColl = mUniqueFontList.GetEnumerator();
         match = false;
-        localOldIndex = 0;
         if ( startIndex < text.Length )
         {
             // only check glpyh data for already defined fonts
@@ -2120,12 +2100,7 @@ partial class CXPSReader : IDisposable
         string name;
         LinkTarget lTarg;
 
-        fd = null;
-        pgContents = null;
-        eCollpgCont = null;
-        pgCont = null;
         lk = null;
-        eColl = null;
         lTarg = null;
         name = null;
         if (drc != null)
@@ -2189,9 +2164,7 @@ partial class CXPSReader : IDisposable
         returnValue = null;
         string uriString = null;
         Uri uri = null;
-        imageSrc = null;
         imageSrc = brush.ImageSource;
-        bImageSrc = null;
         returnValue = (System.Windows.Media.Imaging.BitmapSource)imageSrc;
         try
         {
