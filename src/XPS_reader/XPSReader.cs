@@ -592,7 +592,7 @@ partial class CXPSReader : IDisposable
         resetPoint = mCurrentPoint;
         resetPoint.Y = 0;
 
-        mCurrentBrushColor = System.Windows.Media.Color.FromRgb(128, 128, 128);
+        mCurrentBrushColor = System.Windows.Media.Colors.Gray;
 
         mCurrentOpacity = 1.0;
         m_transform.Clear();
